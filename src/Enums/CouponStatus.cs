@@ -11,6 +11,12 @@ namespace Plugin.App.Enums;
 public enum CouponStatus
 {
     /// <summary>
+    /// Нет статуса
+    /// </summary>
+    [EnumMember(Value = "None")]
+    None = -1,
+
+    /// <summary>
     /// Новый
     /// </summary>
     [EnumMember(Value = "New")]

@@ -14,6 +14,12 @@ namespace Plugin.App.Services
         private readonly GeneralTerminalInfo _terminalInfo;
         private readonly IOperationService _operationService;
 
+        public PluginConfigurationService(GeneralTerminalInfo terminalInfo, IOperationService operationService)
+        {
+            _terminalInfo = terminalInfo;
+            _operationService = operationService;
+        }
+
         protected override string ConfigFileName => "coupon_service_conf.json";
 
         /// <summary>

@@ -149,7 +149,7 @@ namespace Plugin.App.Services
             // Events of any other kind are ignored.
             switch (@event.Event)
             {
-                case SyncEvent.Add:
+                case SyncEvent.Create:
                 case SyncEvent.Update:
                     _couponsSourceCache.AddOrUpdate(@event.Data);
                     break;
@@ -163,7 +163,7 @@ namespace Plugin.App.Services
         {
             // Unlike coupons, campaigns are not filtered by status, so every pushed campaign is
             // kept.
-            if (@event.Event is SyncEvent.Add or SyncEvent.Update)
+            if (@event.Event is SyncEvent.Create or SyncEvent.Update)
             {
                 _marketingCampaignSourceCache.AddOrUpdate(@event.Data);
             }
@@ -319,15 +319,15 @@ namespace Plugin.App.Services
                     case QueueType.Update:
                         var requests = @event.GetPayload<IReadOnlyList<UpdateCouponRequest>>();
                         // An Update is retried only while the coupon is cached, its status is
-                        // Receive or ReTarget, and it was created less than a day ago. For
+                        // Issued or PartiallyRedeemed, and it was created less than a day ago. For
                         // example, a coupon created 25 hours ago loses its pending usage on the
                         // next failure.
                         var lookup = _couponsSourceCache.Lookup(@event.CouponId);
                         if (lookup.HasValue)
                         {
                             var s = lookup.Value.Status;
-                            if ((CouponStatus.Receive == s ||
-                                 CouponStatus.ReTarget == s) &&
+                            if ((CouponStatus.Issued == s ||
+                                 CouponStatus.PartiallyRedeemed == s) &&
                                 DateTimeOffset.UtcNow - lookup.Value.CreateAt < TimeSpan.FromDays(1))
                             {
                                 _errorQueue.Enqueue(_db.Enqueue(requests, @event.CouponId, QueueType.Update));
@@ -513,7 +513,7 @@ namespace Plugin.App.Services
                 {
                     foreach (var position in positions)
                     {
-                        optionalCoupon.Value.Usage(new UsageCoupon()
+                        optionalCoupon.Value.Usage(new UpdateCouponRequest()
                         {
                             MarketingCampaignId = position.MarketingCampaignId,
                             UsageCount = position.SelectedCount,

@@ -26,6 +26,7 @@ using Serilog;
 using Plugin.Sdk.Wpf.ViewModels;
 using Plugin.Sdk.Wpf.Views;
 using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Plugin.App.Wpf.ViewModels
 {
