@@ -106,7 +106,7 @@ namespace Plugin.App.Wpf.ViewModels
                 .ToCollection()
                 .Select(x => x.Any(item => item.SelectedCount > 0));
 
-            ApplyCommand = ReactiveCommand.CreateFromObservable(Apply).DisposeWith(_disposables);
+            ApplyCommand = ReactiveCommand.CreateFromObservable(Apply, ApplyCommandCanExecute).DisposeWith(_disposables);
             SelectPositionCommand = ReactiveCommand.CreateFromObservable<PositionEntity, Unit>(SelectedPositionHandle,
                     SelectPositionCanExecute, RxApp.MainThreadScheduler)
                 .DisposeWith(_disposables);
