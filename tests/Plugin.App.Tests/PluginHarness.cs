@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using ICredentials = Resto.Front.Api.Data.Security.ICredentials;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Plugin.App.Exceptions;
+using Plugin.App.Interfaces;
+using Plugin.App.Models;
+using Plugin.App.Models.Client;
+using Plugin.App.Models.Sync;
+using Plugin.App.Services;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.InMemory;
+using Server = CouponService.CouponServer;
+
+// The plugins share one broker and Mono's file locks; one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Plugin.App.Tests;
+
+/// <summary>
+/// The plugin started in the in-memory host, with the coupon service replacement hosted here and
+/// the real broker on localhost.
+/// </summary>
+public sealed class PluginHarness : IDisposable
+{
+    public static readonly Guid CoffeeRefill = new("6f1c2a10-0000-4000-8000-000000000001");
+    public static readonly Guid CoffeeNewest = new("6f1c2a10-0000-4000-8000-000000000002");
+    public static readonly Guid FarDish = new("6f1c2a10-0000-4000-8000-000000000003");
+
+    private const string Campaigns = @"[
+ {'id':'6f1c2a10-0000-4000-8000-000000000001','name':'Coffee refill','description':'Refill until %t','is_active':true,
+  'available_usage_amount':1,'trigger_position':{'100':1},'redeem_position':['200','201'],'create_at':'2026-01-01T00:00:00Z'},
+ {'id':'6f1c2a10-0000-4000-8000-000000000002','name':'Coffee newest','description':'Newest until %t','is_active':true,
+  'available_usage_amount':1,'trigger_position':{'100':2},'redeem_position':['200'],'create_at':'2026-03-01T00:00:00Z'},
+ {'id':'6f1c2a10-0000-4000-8000-000000000003','name':'Far dish','description':'Far','is_active':true,
+  'available_usage_amount':1,'trigger_position':{'101':5},'redeem_position':['999'],'create_at':'2026-02-01T00:00:00Z'}]";
+
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid());
+
+    public FrontHost Host { get; }
+    public Server Service { get; }
+    public TestViewService View { get; } = new();
+    public CouponPlugin Plugin { get; private set; }
+    public Guid SalePointId { get; } = Guid.NewGuid();
+    public ICredentials Cashier { get; }
+    public IProduct Coffee { get; }
+    public IProduct RefillCoffee { get; }
+
+    public PluginHarness()
+    {
+        Host = new FrontHost(Path.Combine(_folder, "config"), Path.Combine(_folder, "data"));
+        Cashier = Host.AddUser(new GeneralConstantsService().IikoUserPin, "Plugin");
+        Coffee = Host.AddProduct("100", "Coffee 0.3");
+        RefillCoffee = Host.AddProduct("200", "Refill coffee");
+        Host.AddProduct("201", "Refill tea");
+        Host.AddRemovalType("Write-off");
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Service = new Server($"http://localhost:{port}/", Campaigns.Replace('\'', '"'));
+        Service.Start();
+
+        File.WriteAllText(Path.Combine(Host.ConfigurationFolder, "coupon_service_conf.json"), new JObject
+        {
+            ["HostName"] = Service.BaseAddress, ["MessageBusAddress"] = "localhost", ["MessageBusPort"] = 5672,
+            ["MessageBusLogin"] = "guest", ["MessageBusPassword"] = "guest", ["SalePointId"] = SalePointId,
+            ["TerminalGroupId"] = Guid.NewGuid(), ["TerminalId"] = Host.TerminalId,
+        }.ToString());
+    }
+
+    /// <summary>Starts the plugin as the host does, with this harness's view service.</summary>
+    public CouponPlugin Start()
+    {
+        Host.SetAsCurrent();
+        Plugin = new CouponPlugin(View);
+        WaitFor(() => Plugin.SyncService.MarketingCampaigns.Count == 3);
+        return Plugin;
+    }
+
+    /// <summary>Issues a coupon on the coupon service directly and returns its number.</summary>
+    public string IssueCoupon(Guid campaignId, int count, DateTime? createAt = null)
+    {
+        var request = new CreateCouponRequest
+        {
+            Number = "CPN-T" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpper(),
+            IssuedOrderNumber = "0",
+            Campaigns = new List<Campaign> { new() { ActionId = campaignId, AvailableCount = count } },
+            CreateAt = createAt ?? DateTime.Now,
+        };
+        using var http = new HttpClient();
+        http.PostAsync(Service.BaseAddress + "api/coupons",
+            new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json"))
+            .Result.EnsureSuccessStatusCode();
+        return request.Number;
+    }
+
+    public IOrder Order(params (IProduct product, decimal amount)[] items)
+    {
+        var order = Host.CreateOrder();
+        foreach (var (product, amount) in items)
+            Host.AddItem(order, product, amount);
+        return Host.TryGetOrderById(order.Id);
+    }
+
+    public static void WaitFor(Func<bool> condition, int seconds = 10)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.Now > until)
+                throw new TimeoutException("Condition not met in time.");
+            Thread.Sleep(100);
+        }
+    }
+
+    public void Dispose()
+    {
+        Plugin?.Dispose();
+        Service.Dispose();
+        Host.Dispose();
+    }
+}
+
+/// <summary>
+/// The tests' own windows: records what was shown, answers the dish window as told.
+/// </summary>
+public sealed class TestViewService : IViewService
+{
+    public List<string> Errors { get; } = new();
+    public int Attentions { get; private set; }
+    public int DishWindows { get; private set; }
+    public IReadOnlyList<CouponDetail> ShownDetails { get; private set; }
+    public Func<IReadOnlyList<CouponDetail>, AddPositionResult> Pick { get; set; } =
+        _ => throw new CancelOperationException();
+
+    public string ShowScanWindow() => null;
+
+    public AddPositionResult ShowAddPositionWindow(IOperationService operationService, IOrder order,
+        ICredentials credentials, IReadOnlyList<CouponDetail> couponDetails, Coupon coupon)
+    {
+        DishWindows++;
+        ShownDetails = couponDetails;
+        return Pick(couponDetails);
+    }
+
+    public void ShowErrorWindow(string message) => Errors.Add(message);
+
+    public void ShowAttentionWindow() => Attentions++;
+
+    public void ShowConfigurationWindow()
+    {
+    }
+}

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Plugin.App.Enums;
+using Plugin.App.Helpers;
+using Plugin.App.Models;
+using Plugin.App.Models.Client;
+using Plugin.App.Models.Sync;
+using RabbitMQ.Client;
+using Xunit;
+
+namespace Plugin.App.Tests;
+
+/// <summary>
+/// One test a job, through the plugin as the host starts it.
+/// </summary>
+public class PluginTests : IDisposable
+{
+    private readonly PluginHarness _harness = new();
+
+    public void Dispose() => _harness.Dispose();
+
+    [Fact]
+    public void Start_RegistersButtonsAndSubscriptionsAndLoadsCampaignsAndCoupons()
+    {
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+
+        var plugin = _harness.Start();
+        var host = _harness.Host;
+
+        Assert.Equal(new[] { "Scan coupon", "[Refill] Change items" }, host.OrderEditButtons);
+        Assert.Equal(new[] { "[Coupon service] Configuration" }, host.PluginsMenuButtons);
+        Assert.Equal(1, host.OrderChangedSubscriptionCount);
+        Assert.Equal(1, host.NavigatingToPaymentScreenSubscriptionCount);
+        Assert.Equal(1, host.OrderEditBarcodeScannedSubscriptionCount);
+        PluginHarness.WaitFor(() => plugin.SyncService.Coupons.Any(x => x.Number == number));
+    }
+
+    [Fact]
+    public void PaymentScreen_StagesCouponOfNewestCampaignWithChequeAndRefillData()
+    {
+        var plugin = _harness.Start();
+        var order = _harness.Order((_harness.Coffee, 2));
+
+        _harness.Host.NavigateToPayment(order);
+
+        // The newest campaign takes both coffees, so the older one gets none.
+        var staged = Assert.Single(plugin.SyncService.NewCoupons);
+        Assert.Equal(order.Id, staged.OrderId);
+        var campaign = Assert.Single(staged.CouponRequest.Campaigns);
+        Assert.Equal(PluginHarness.CoffeeNewest, campaign.ActionId);
+        Assert.Equal(1, campaign.AvailableCount);
+        Assert.Contains("Newest until", staged.ChequeData.ToString());
+        var refill = JObject.Parse(_harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponOlapDataKey));
+        Assert.Equal(staged.CouponRequest.Number, (string)refill["coupon"]);
+        Assert.Equal(1, (int)refill["items_qty"]);
+        Assert.Equal(staged.ChequeData.ToString(), plugin.MarketingService.GetCouponChequeData(order, null).ToString());
+    }
+
+    [Fact]
+    public void OrderClosed_WithServiceDown_CouponWaitsInStorageAndGoesWhenServiceIsBack()
+    {
+        var plugin = _harness.Start();
+        var order = _harness.Order((_harness.Coffee, 1));
+        _harness.Host.NavigateToPayment(order);
+        var number = plugin.SyncService.NewCoupons.Single().CouponRequest.Number;
+        _harness.Service.Stop();
+
+        _harness.Host.CloseOrder(order);
+
+        PluginHarness.WaitFor(() => plugin.StorageService.Queue.Count() == 1);
+        Assert.Empty(plugin.SyncService.NewCoupons);
+        _harness.Service.Start();
+        PluginHarness.WaitFor(() => _harness.Service.Coupons.Any(x => x.Number == number), 30);
+        PluginHarness.WaitFor(() => plugin.StorageService.Queue.Count() == 0);
+    }
+
+    [Fact]
+    public void BusCouponEvent_ReachesStorage()
+    {
+        var plugin = _harness.Start();
+        var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-BUS", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now };
+        var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new MessageEvent<Coupon> { Event = SyncEvent.Create, Data = coupon }));
+        using var connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
+        using var channel = connection.CreateModel();
+        var properties = channel.CreateBasicProperties();
+        properties.Type = "SyncExternalCommandCouponV2";
+
+        // The plugin binds its queue once connected, so the event is published until it arrives.
+        PluginHarness.WaitFor(() =>
+        {
+            channel.BasicPublish("marketing.events", $"route.id.{_harness.SalePointId}", properties, body);
+            System.Threading.Thread.Sleep(200);
+            return plugin.StorageService.Coupons.FindById(coupon.Id)?.Number == "CPN-BUS";
+        });
+    }
+
+    [Fact]
+    public void GetCouponChequeData_CreatesCouponOnceForUnstagedOrder()
+    {
+        var plugin = _harness.Start();
+        var order = _harness.Order();
+
+        var first = plugin.MarketingService.GetCouponChequeData(order, new[] { PluginHarness.CoffeeRefill });
+        var again = plugin.MarketingService.GetCouponChequeData(order, new[] { PluginHarness.CoffeeRefill });
+
+        var qr = first.Element("qrcode")?.Value;
+        Assert.StartsWith("Refill until " + DateTime.Now.AddDays(1).ToString("dd-MM-yyyy"), first.Element("wrap")?.Value);
+        Assert.Equal(qr, again.Element("qrcode")?.Value);
+        Assert.Single(_harness.Service.Coupons, x => "cpn::" + x.Number == qr);
+    }
+
+    [Fact]
+    public void UsageCoupon_ThenRefundCoupon_ChangeTheServiceCounts()
+    {
+        var plugin = _harness.Start();
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 2);
+        var order = _harness.Order((_harness.RefillCoffee, 1));
+        _harness.View.Pick = _ => PickRefillCoffee(1);
+        Assert.True(plugin.MarketingService.ProcessScannerResult("cpn::" + number, order));
+
+        Assert.True(plugin.MarketingService.UsageCoupon(order));
+        Assert.Equal(1, _harness.Service.Coupons.Single(x => x.Number == number).Campaigns.Single().UsageCount);
+        Assert.NotNull(_harness.Host.TryGetOrderExternalData(order, CouponHelper.UpdateCouponExtDataKey));
+
+        plugin.MarketingService.RefundCoupon(number, order);
+        Assert.Equal(0, _harness.Service.Coupons.Single(x => x.Number == number).Campaigns.Single().UsageCount);
+    }
+
+    [Fact]
+    public void GetMarketingCampaign_GivesTheCouponsCampaignsOrNull()
+    {
+        var plugin = _harness.Start();
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+
+        Assert.Equal(PluginHarness.CoffeeRefill, plugin.MarketingService.GetMarketingCampaign(number).Single().Id);
+        Assert.Null(plugin.MarketingService.GetMarketingCampaign("CPN-UNKNOWN"));
+    }
+
+    [Fact]
+    public void EmptyBarcode_IsRefusedBeforeAnyWindow()
+    {
+        _harness.Start();
+
+        Assert.False(_harness.Host.ScanBarcode("", _harness.Order()));
+        Assert.Empty(_harness.View.Errors);
+        Assert.Equal(0, _harness.View.DishWindows);
+    }
+
+    internal static AddPositionResult PickRefillCoffee(int count) => new()
+    {
+        ProductName = new List<string> { "Refill coffee" },
+        Entities = new List<Position>
+            { new() { MarketingCampaignId = PluginHarness.CoffeeRefill, SelectedCount = count, Sku = "200", Name = "Refill coffee" } },
+        UsageAmount = count,
+    };
+}

@@ -1,0 +1,98 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Plugin.App.Exceptions;
+using Plugin.App.Helpers;
+using Resto.Front.Api.Data.Orders;
+using Xunit;
+
+namespace Plugin.App.Tests;
+
+/// <summary>
+/// The branches of ProcessScannerResult and NormalizeOrder, with the tests' own windows.
+/// </summary>
+public class ScannerAndNormalizeTests : IDisposable
+{
+    private readonly PluginHarness _harness = new();
+
+    public void Dispose() => _harness.Dispose();
+
+    [Fact]
+    public void Scan_RefusesBadCodesWithTheirErrorWindow()
+    {
+        var plugin = _harness.Start();
+        var order = _harness.Order((_harness.RefillCoffee, 1));
+        var expired = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1, DateTime.Now.AddDays(-2));
+        var redeemed = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+        _harness.View.Pick = _ => PluginTests.PickRefillCoffee(1);
+        Assert.True(plugin.MarketingService.ProcessScannerResult("cpn::" + redeemed, order));
+        plugin.MarketingService.UsageCoupon(_harness.Host.TryGetOrderById(order.Id));
+        var held = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+        plugin.SyncService.UsingCoupon(plugin.SyncService.GetCoupon(held), _harness.Order());
+        var farDish = _harness.IssueCoupon(PluginHarness.FarDish, 1);
+
+        foreach (var code in new[] { "CPN-1", "cpn::CPN-UNKNOWN", "cpn::" + expired, "cpn::" + redeemed, "cpn::" + held, "cpn::" + farDish })
+            Assert.False(_harness.Host.ScanBarcode(code, _harness.Order()));
+
+        Assert.Equal(new[]
+        {
+            "This scan result is not a valid coupon.",
+            "Coupon not found. It may still be syncing from the issuing store.",
+            "This coupon has expired.",
+            "This coupon has already been fully redeemed.",
+            $"Coupon [{held}] is already used by another order.",
+            "Dishes with SKU `999` are not available in the outlet.",
+        }, _harness.View.Errors);
+        Assert.Equal(1, _harness.View.DishWindows);
+    }
+
+    [Fact]
+    public void Scan_PickedDishesAreStoredOnTheOrderAndCancelStoresNothing()
+    {
+        _harness.Start();
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 3);
+        var order = _harness.Order();
+
+        Assert.False(_harness.Host.ScanBarcode("cpn::" + number, order));
+        Assert.Null(_harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponExtDataKey));
+        _harness.View.Pick = _ => PluginTests.PickRefillCoffee(2);
+        Assert.True(_harness.Host.ScanBarcode("cpn::" + number, order));
+
+        var detail = Assert.Single(_harness.View.ShownDetails);
+        Assert.Equal(3, detail.RemainingCount);
+        Assert.Equal(new[] { "200", "201" }, detail.PositionList.Select(x => x.Sku));
+        var refill = JObject.Parse(_harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponOlapDataKey));
+        Assert.Equal(number, (string)refill["coupon"]);
+        Assert.Equal(2, (int)refill["items_qty"]);
+        Assert.Contains(number, _harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponExtDataKey));
+        Assert.Empty(_harness.View.Errors);
+    }
+
+    [Theory]
+    [InlineData(0, 0, false)]
+    [InlineData(1, 3, false)]
+    [InlineData(2, 1, true)]
+    public void PaymentScreen_BringsCouponDishesBackToThePickedCount(int lines, int amount, bool printed)
+    {
+        _harness.Start();
+        var host = _harness.Host;
+        var order = _harness.Order();
+        for (var i = 0; i < lines; i++)
+            host.AddItem(order, _harness.RefillCoffee, amount);
+        if (printed)
+            host.PrintItems(order);
+        var session = host.CreateEditSession();
+        session.AddOrderExternalData(CouponHelper.CouponExtDataKey,
+            JsonConvert.SerializeObject(PluginTests.PickRefillCoffee(1)), false, order);
+        host.SubmitChanges(session, _harness.Cashier);
+
+        host.NavigateToPayment(order);
+
+        var live = host.TryGetOrderById(order.Id).Items.OfType<IOrderProductItem>().Where(x => !x.Deleted).ToList();
+        var line = Assert.Single(live);
+        Assert.Equal(1, line.Amount);
+        Assert.Equal("refill", line.Comment);
+        Assert.Equal(1, _harness.View.Attentions);
+    }
+}
