@@ -31,6 +31,7 @@ public class CouponPlugin : IFrontPlugin
     #region Поля и свойства
 
     private readonly Serilog.Core.Logger _logger;
+    private readonly PluginConfigurationService _configurationService;
     private readonly StorageService _storageService;
     private readonly ClientCouponService _clientCouponService;
     private readonly MessageBusHandler _messageBusHandler;
@@ -48,6 +49,11 @@ public class CouponPlugin : IFrontPlugin
     /// Синхронизация с сервисом купонов
     /// </summary>
     internal ISyncService SyncService => _syncService;
+
+    /// <summary>
+    /// Настройки плагина
+    /// </summary>
+    internal PluginConfigurationService ConfigurationService => _configurationService;
 
     /// <summary>
     /// Локальное хранилище
@@ -77,20 +83,20 @@ public class CouponPlugin : IFrontPlugin
             .WriteTo.File(Path.Combine(PluginContext.DataFolder, "logs", "coupon_plugin.log"))
             .CreateLogger();
 
-        var configurationService = new PluginConfigurationService(new GeneralTerminalInfo(operations), operations);
+        _configurationService = new PluginConfigurationService(new GeneralTerminalInfo(operations), operations);
         _storageService = new StorageService(Path.Combine(PluginContext.DataFolder, "coupons.db"));
-        _clientCouponService = new ClientCouponService(_logger, configurationService);
-        _messageBusHandler = new MessageBusHandler(_logger, configurationService);
+        _clientCouponService = new ClientCouponService(_logger, _configurationService);
+        _messageBusHandler = new MessageBusHandler(_logger, _configurationService);
         var credentials = PluginContext.GetCredentials(new GeneralConstantsService().IikoUserPin);
         var externalDataService = new ExternalDataService(operations, credentials);
-        _syncService = new SyncService(_logger, configurationService, _clientCouponService, _storageService,
+        _syncService = new SyncService(_logger, _configurationService, _clientCouponService, _storageService,
             _messageBusHandler, operations, externalDataService);
 
         // Each start has a cache of its own, not the process-wide default one.
         _appCache = new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())));
-        viewService ??= new ViewService(_logger, configurationService);
+        viewService ??= new ViewService(_logger, _configurationService);
         _marketingService = new MarketingService(_logger, _syncService, new AssortmentService(operations),
-            _appCache, operations, credentials, externalDataService, viewService, configurationService);
+            _appCache, operations, credentials, externalDataService, viewService, _configurationService);
 
         _handlers.Add(new PluginButtonHandler(operations, viewService, _logger, _marketingService,
             new MessageBoxDialogService(), externalDataService, credentials));

@@ -9,12 +9,14 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Plugin.App.Enums;
 using Plugin.App.Exceptions;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
 using Plugin.App.Services;
+using RabbitMQ.Client;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders;
@@ -106,6 +108,24 @@ public sealed class PluginHarness : IDisposable
         return request.Number;
     }
 
+    /// <summary>Publishes a coupon event for this sale point until <paramref name="arrived"/> holds.</summary>
+    public static void PublishUntil(Guid salePointId, Coupon coupon, Func<bool> arrived)
+    {
+        var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new MessageEvent<Coupon> { Event = SyncEvent.Create, Data = coupon }));
+        using var connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
+        using var channel = connection.CreateModel();
+        var properties = channel.CreateBasicProperties();
+        properties.Type = "SyncExternalCommandCouponV2";
+
+        // The plugin binds its queue once connected, so the event is published until it arrives.
+        WaitFor(() =>
+        {
+            channel.BasicPublish("marketing.events", $"route.id.{salePointId}", properties, body);
+            Thread.Sleep(200);
+            return arrived();
+        });
+    }
+
     public IOrder Order(params (IProduct product, decimal amount)[] items)
     {
         var order = Host.CreateOrder();
@@ -139,13 +159,20 @@ public sealed class PluginHarness : IDisposable
 public sealed class TestViewService : IViewService
 {
     public List<string> Errors { get; } = new();
+    public string ScanValue { get; set; }
+    public int ScanWindows { get; private set; }
+    public Action OnConfigurationWindow { get; set; }
     public int Attentions { get; private set; }
     public int DishWindows { get; private set; }
     public IReadOnlyList<CouponDetail> ShownDetails { get; private set; }
     public Func<IReadOnlyList<CouponDetail>, AddPositionResult> Pick { get; set; } =
         _ => throw new CancelOperationException();
 
-    public string ShowScanWindow() => null;
+    public string ShowScanWindow()
+    {
+        ScanWindows++;
+        return ScanValue;
+    }
 
     public AddPositionResult ShowAddPositionWindow(IOperationService operationService, IOrder order,
         ICredentials credentials, IReadOnlyList<CouponDetail> couponDetails, Coupon coupon)
@@ -159,7 +186,5 @@ public sealed class TestViewService : IViewService
 
     public void ShowAttentionWindow() => Attentions++;
 
-    public void ShowConfigurationWindow()
-    {
-    }
+    public void ShowConfigurationWindow() => OnConfigurationWindow?.Invoke();
 }

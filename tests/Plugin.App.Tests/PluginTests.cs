@@ -9,7 +9,6 @@ using Plugin.App.Helpers;
 using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
-using RabbitMQ.Client;
 using Xunit;
 
 namespace Plugin.App.Tests;
@@ -83,19 +82,56 @@ public class PluginTests : IDisposable
     {
         var plugin = _harness.Start();
         var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-BUS", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now };
-        var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new MessageEvent<Coupon> { Event = SyncEvent.Create, Data = coupon }));
-        using var connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
-        using var channel = connection.CreateModel();
-        var properties = channel.CreateBasicProperties();
-        properties.Type = "SyncExternalCommandCouponV2";
 
-        // The plugin binds its queue once connected, so the event is published until it arrives.
-        PluginHarness.WaitFor(() =>
-        {
-            channel.BasicPublish("marketing.events", $"route.id.{_harness.SalePointId}", properties, body);
-            System.Threading.Thread.Sleep(200);
-            return plugin.StorageService.Coupons.FindById(coupon.Id)?.Number == "CPN-BUS";
-        });
+        PluginHarness.PublishUntil(_harness.SalePointId, coupon,
+            () => plugin.StorageService.Coupons.FindById(coupon.Id)?.Number == "CPN-BUS");
+    }
+
+    [Fact]
+    public void ScanCouponButton_TakesTheScannedCodeDownTheScanPath()
+    {
+        _harness.Start();
+        _harness.View.ScanValue = "cpn::" + _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+
+        _harness.Host.PressOrderEditButton("Scan coupon", _harness.Order());
+
+        Assert.Equal(1, _harness.View.ScanWindows);
+        Assert.Equal(1, _harness.View.DishWindows);
+    }
+
+    [Fact]
+    public void RefillChangeButton_ReopensTheStoredCouponElseScans()
+    {
+        _harness.Start();
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+        var order = _harness.Order();
+
+        _harness.Host.PressOrderEditButton("[Refill] Change items", order);
+        Assert.Equal((1, 0), (_harness.View.ScanWindows, _harness.View.DishWindows));
+        _harness.View.Pick = _ => PickRefillCoffee(1);
+        Assert.True(_harness.Host.ScanBarcode("cpn::" + number, order));
+        _harness.Host.PressOrderEditButton("[Refill] Change items", order);
+
+        Assert.Equal((1, 2), (_harness.View.ScanWindows, _harness.View.DishWindows));
+    }
+
+    [Fact]
+    public void ConfigurationSaved_ReconnectsTheBusAndReachesMarketing()
+    {
+        var plugin = _harness.Start();
+        var changed = JsonConvert.DeserializeObject<PluginConfiguration>(JsonConvert.SerializeObject(plugin.ConfigurationService.Get()));
+        changed.SalePointId = Guid.NewGuid();
+        changed.TerminalId = Guid.NewGuid();
+        _harness.View.OnConfigurationWindow = () => plugin.ConfigurationService.Save(changed);
+
+        _harness.Host.PressPluginsMenuButton("[Coupon service] Configuration");
+
+        var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-MOVED", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now };
+        PluginHarness.PublishUntil(changed.SalePointId, coupon, () => plugin.StorageService.Coupons.FindById(coupon.Id) != null);
+        // MarketingService takes the change after a quiet second.
+        System.Threading.Thread.Sleep(1500);
+        _harness.Host.NavigateToPayment(_harness.Order((_harness.Coffee, 1)));
+        Assert.Equal(changed.TerminalId, plugin.SyncService.NewCoupons.Single().CouponRequest.IssuedTerminalId);
     }
 
     [Fact]
