@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -19,7 +20,8 @@ namespace ExampleHost;
 
 public static class Program
 {
-    /// <param name="args">[configuration folder] [data folder]</param>
+    /// <param name="args">[configuration folder] [data folder] [coupon number]: with a coupon number the
+    /// plugin keeps running until Enter (to push events by hand), then says what it knows of that coupon</param>
     public static int Main(string[] args)
     {
         var configFolder = Path.GetFullPath(args.Length > 0 ? args[0] : "config");
@@ -54,6 +56,15 @@ public static class Program
         var number = (string)JObject.Parse(host.TryGetOrderExternalData(order, "refill_data") ?? "{}")["coupon"];
         var received = WaitForCoupon((string)configuration["HostName"], number);
         Console.WriteLine("Coupon service got: " + (received ?? "nothing"));
+
+        if (args.Length > 2)
+        {
+            Console.WriteLine($"Plugin running; push events now, then press Enter to look up {args[2]}.");
+            Console.ReadLine();
+            var campaigns = ((CouponPlugin)host.Plugin).MarketingService.GetMarketingCampaign(args[2]);
+            Console.WriteLine($"Campaigns of {args[2]}: "
+                              + (campaigns == null ? "coupon not known" : string.Join(", ", campaigns.Select(x => x.Name))));
+        }
 
         host.UnloadPlugin();
         Console.WriteLine("Plugin stopped.");
