@@ -6,6 +6,7 @@ using Plugin.App.Extensions;
 using Plugin.App.Helpers;
 using Plugin.App.Models;
 using Plugin.App.Models.Client;
+using ReactiveUI;
 using Resto.Front.Api.InMemory;
 using Xunit;
 
@@ -113,6 +114,24 @@ public class HelperTests : IDisposable
             new SkuDelta { Sku = "B", Amount = 2, Delta = 3, Type = SkuChangeType.Remove },
             new SkuDelta { Sku = "D", Amount = 1, Delta = 1, Type = SkuChangeType.Add },
         }, diff);
+    }
+
+    [Fact]
+    public void CouponDetail_KeepsPicksWithinAvailableLessUsed()
+    {
+        var detail = new CouponDetail { AvailableCount = 3, UsingCount = 1 };
+        detail.PositionList.AddRange(new[] { new PositionEntity(), new PositionEntity() });
+        var seen = new List<int>();
+        using var watch = detail.PositionList[0].WhenAnyValue(x => x.SelectedCount).Subscribe(seen.Add);
+
+        detail.PositionList[0].SelectedCount = 1;
+        detail.UpdateCanSelect();
+        Assert.True(detail.CanAdd);
+        detail.PositionList[1].SelectedCount = 1;
+        detail.UpdateCanSelect();
+
+        Assert.Equal((2, 2, false), (detail.RemainingCount, detail.SelectedCount, detail.CanAdd));
+        Assert.Equal(new[] { 0, 1 }, seen);
     }
 
     [Theory]
