@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Plugin.App.Enums;
 using Plugin.App.Exceptions;
@@ -33,12 +31,7 @@ namespace Plugin.App.Tests
 
         public ClientCouponServiceTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            _server = new CouponServer($"http://localhost:{port}/", Campaigns);
+            _server = new CouponServer(PluginHarness.FreePrefix(), Campaigns);
             _server.Start();
             _configuration = new TestConfiguration(_folder, _server.BaseAddress);
             _client = new ClientCouponService(Logger.None, _configuration);

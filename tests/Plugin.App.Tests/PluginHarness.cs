@@ -67,11 +67,7 @@ public sealed class PluginHarness : IDisposable
         Host.AddProduct("201", "Refill tea");
         Host.AddRemovalType("Write-off");
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Service = new Server($"http://localhost:{port}/", Campaigns.Replace('\'', '"'));
+        Service = new Server(FreePrefix(), Campaigns.Replace('\'', '"'));
         Service.Start();
 
         File.WriteAllText(Path.Combine(Host.ConfigurationFolder, "coupon_service_conf.json"), new JObject
@@ -80,6 +76,16 @@ public sealed class PluginHarness : IDisposable
             ["MessageBusLogin"] = "guest", ["MessageBusPassword"] = "guest", ["SalePointId"] = SalePointId,
             ["TerminalGroupId"] = Guid.NewGuid(), ["TerminalId"] = Host.TerminalId,
         }.ToString());
+    }
+
+    /// <summary>An address on a free local port for a coupon service.</summary>
+    public static string FreePrefix()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://localhost:{port}/";
     }
 
     /// <summary>Starts the plugin as the host does, with this harness's view service.</summary>
