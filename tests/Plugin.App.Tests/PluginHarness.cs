@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using ICredentials = Resto.Front.Api.Data.Security.ICredentials;
 using System.Net.Http;
@@ -16,12 +17,14 @@ using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
 using Plugin.App.Services;
+using Plugin.App.Wpf.ViewModels;
 using RabbitMQ.Client;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.InMemory;
+using Xunit;
 using Server = CouponService.CouponServer;
 
 // The plugins share one broker and Mono's file locks; one test at a time.
@@ -174,6 +177,9 @@ public sealed class TestViewService : IViewService
     public Func<IReadOnlyList<CouponDetail>, AddPositionResult> Pick { get; set; } =
         _ => throw new CancelOperationException();
 
+    /// <summary>When set, the add-dishes window's view model picks these counts by sku and applies them.</summary>
+    public IReadOnlyDictionary<string, int> Counts { get; set; }
+
     public string ShowScanWindow()
     {
         ScanWindows++;
@@ -185,7 +191,28 @@ public sealed class TestViewService : IViewService
     {
         DishWindows++;
         ShownDetails = couponDetails;
-        return Pick(couponDetails);
+        return Counts == null ? Pick(couponDetails) : Apply(operationService, order, credentials, couponDetails);
+    }
+
+    private AddPositionResult Apply(IOperationService operationService, IOrder order, ICredentials credentials,
+        IReadOnlyList<CouponDetail> couponDetails)
+    {
+        AddPositionResult result = null;
+        using var reported = new ManualResetEventSlim();
+        var viewModel = new AddedProductToOrderViewModel(null, Serilog.Core.Logger.None, operationService,
+            credentials, new AddedProductAggregate
+            {
+                Order = order, CouponDetailList = couponDetails,
+                Result = r => { result = r; reported.Set(); }, OnError = _ => reported.Set(),
+            });
+        foreach (var position in viewModel.CouponDetails.SelectMany(x => x.PositionList))
+            position.SelectedCount = Counts.TryGetValue(position.Sku, out var count) ? count : 0;
+
+        // Close() and Dispose() reach WPF: under Mono, Close() fails after the result is reported, as
+        // expected, and the view model is not disposed.
+        viewModel.ApplyCommand.Execute().Subscribe(_ => { }, _ => { });
+        Assert.True(reported.Wait(TimeSpan.FromSeconds(10)));
+        return result;
     }
 
     public void ShowErrorWindow(string message) => Errors.Add(message);

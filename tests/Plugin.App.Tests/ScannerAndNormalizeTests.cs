@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -48,38 +49,43 @@ public class ScannerAndNormalizeTests : IDisposable
     }
 
     [Fact]
-    public void Scan_PickedDishesAreStoredOnTheOrderAndCancelStoresNothing()
+    public void Scan_PickedDishesReplaceTheirLinesWithRefillCommentAndAreStoredAndCancelStoresNothing()
     {
         _harness.Start();
         var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 3);
-        var order = _harness.Order();
+        var order = _harness.Order((_harness.RefillCoffee, 1));
 
         Assert.False(_harness.Host.ScanBarcode("cpn::" + number, order));
         Assert.Null(_harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponExtDataKey));
-        _harness.View.Pick = _ => PluginTests.PickRefillCoffee(2);
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 2, ["201"] = 1 };
         Assert.True(_harness.Host.ScanBarcode("cpn::" + number, order));
 
         var detail = Assert.Single(_harness.View.ShownDetails);
         Assert.Equal(3, detail.RemainingCount);
         Assert.Equal(new[] { "200", "201" }, detail.PositionList.Select(x => x.Sku));
+        var lines = _harness.Host.TryGetOrderById(order.Id).Items.OfType<IOrderProductItem>().ToList();
+        Assert.Equal(new[] { ("200", 2m, "refill"), ("201", 1m, "refill") },
+            lines.Select(x => (x.Product.Number, x.Amount, x.Comment)).OrderBy(x => x.Number));
         var refill = JObject.Parse(_harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponOlapDataKey));
         Assert.Equal(number, (string)refill["coupon"]);
-        Assert.Equal(2, (int)refill["items_qty"]);
+        Assert.Equal(3, (int)refill["items_qty"]);
         Assert.Contains(number, _harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponExtDataKey));
         Assert.Empty(_harness.View.Errors);
     }
 
     [Theory]
-    [InlineData(0, 0, false)]
-    [InlineData(1, 3, false)]
-    [InlineData(2, 1, true)]
-    public void PaymentScreen_BringsCouponDishesBackToThePickedCount(int lines, int amount, bool printed)
+    [InlineData(0, 0, false, 0)]
+    [InlineData(1, 3, false, 0)]
+    [InlineData(2, 1, true, 0)]
+    [InlineData(3, 1, false, 1)]
+    public void PaymentScreen_BringsCouponDishesBackToThePickedCount(int lines, int amount, bool printed, int deleted)
     {
         _harness.Start();
         var host = _harness.Host;
         var order = _harness.Order();
-        for (var i = 0; i < lines; i++)
-            host.AddItem(order, _harness.RefillCoffee, amount);
+        var items = Enumerable.Range(0, lines).Select(_ => host.AddItem(order, _harness.RefillCoffee, amount)).ToList();
+        foreach (var item in items.Take(deleted))
+            host.DeleteOrderItem(order, item, _harness.Cashier);
         if (printed)
             host.PrintItems(order);
         var session = host.CreateEditSession();

@@ -23,7 +23,10 @@ public interface IOrder
     /// <summary>Order status.</summary>
     OrderStatus Status { get; }
 
-    /// <summary>Items, deleted ones included (with <see cref="IOrderRootItem.Deleted"/> set).</summary>
+    /// <summary>
+    /// Items. A deleted unprinted item leaves the order; a printed item deleted with a write-off stays,
+    /// with <see cref="IOrderRootItem.Deleted"/> set.
+    /// </summary>
     IReadOnlyList<IOrderRootItem> Items { get; }
 
     /// <summary>Guests of the order.</summary>

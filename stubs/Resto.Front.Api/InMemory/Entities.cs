@@ -295,7 +295,6 @@ internal sealed class OrderRecord
     public List<IGuest> Guests = new();
     public Dictionary<string, (string Value, bool IsPublic)> ExternalData = new();
     public DateTime? PricingTime;
-    public bool InUse;
 
     public OrderRecord Clone()
     {

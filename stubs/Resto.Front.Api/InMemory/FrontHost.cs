@@ -17,7 +17,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 
@@ -35,7 +34,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
     private readonly List<IRemovalType> _removalTypes = new();
     private readonly List<(string Caption, Action<(IOrder, IOperationService, IViewManager)> Callback)> _orderEditButtons = new();
     private readonly List<(string Caption, Action<(IViewManager, IReceiptPrinter)> Callback)> _pluginsMenuButtons = new();
-    private readonly List<Exception> _handlerErrors = new();
     private readonly HostNotification<EntityChangedEventArgs<IOrder>> _orderChanged;
     private readonly HostNotification<(IOrder, IPointOfSale, IOperationService, IViewManager,
         INavigatingToPaymentScreenOperationContext)> _navigatingToPaymentScreen;
@@ -57,9 +55,9 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
         Restaurant = new Restaurant(Guid.NewGuid(), restaurantName, restaurantDepartmentId,
             terminalGroupId ?? Guid.NewGuid(), terminalId ?? Guid.NewGuid());
         PointOfSale = new PointOfSale(Guid.NewGuid(), "Cash register 1");
-        _orderChanged = new(RecordHandlerError);
-        _navigatingToPaymentScreen = new(RecordHandlerError);
-        _barcodeScanned = new(RecordHandlerError);
+        _orderChanged = new();
+        _navigatingToPaymentScreen = new();
+        _barcodeScanned = new();
     }
 
     #region Identity and folders
@@ -184,24 +182,10 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
         return snapshot;
     }
 
-    /// <summary>All orders, current state.</summary>
-    public IReadOnlyList<IOrder> GetOrders()
-    {
-        lock (_lock) return _orders.Select(o => o.Snapshot()).ToList();
-    }
-
     /// <inheritdoc />
     public IOrder TryGetOrderById(Guid orderId)
     {
         lock (_lock) return _orders.FirstOrDefault(o => o.Id == orderId)?.Snapshot();
-    }
-
-    /// <summary>Adds a guest to an open order.</summary>
-    public IGuest AddGuest(IOrder order, string name)
-    {
-        var guest = new Guest(Guid.NewGuid(), name);
-        Change(order, o => o.Guests.Add(guest));
-        return guest;
     }
 
     /// <summary>The cashier adds a product item (default size).</summary>
@@ -231,18 +215,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
     /// <summary>Closes the order and raises OrderChanged.</summary>
     public void CloseOrder(IOrder order) => Change(order, o => o.Status = OrderStatus.Closed);
 
-    /// <summary>Marks the order as held elsewhere: changes throw <see cref="EntityAlreadyInUseException"/>.</summary>
-    public void SetOrderInUse(IOrder order, bool inUse)
-    {
-        lock (_lock) GetRecord(order).InUse = inUse;
-    }
-
-    /// <summary>The pricing time set on the order, or null.</summary>
-    public DateTime? GetOrderPricingTime(IOrder order)
-    {
-        lock (_lock) return GetRecord(order).PricingTime;
-    }
-
     /// <inheritdoc />
     public string TryGetOrderExternalData(IOrder order, string key)
     {
@@ -250,16 +222,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
         {
             var record = GetRecord(order);
             return key != null && record.ExternalData.TryGetValue(key, out var data) ? data.Value : null;
-        }
-    }
-
-    /// <summary>Whether the value under this key is public; null when there is none.</summary>
-    public bool? IsOrderExternalDataPublic(IOrder order, string key)
-    {
-        lock (_lock)
-        {
-            var record = GetRecord(order);
-            return key != null && record.ExternalData.TryGetValue(key, out var data) ? data.IsPublic : null;
         }
     }
 
@@ -395,7 +357,7 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
         var record = GetLiveItem(order, itemId);
         if (record.Status != OrderItemStatus.Added)
             throw new InvalidOperationException("A printed item needs a removal type to be deleted.");
-        record.Deleted = true;
+        order.Items.Remove(record);
     }
 
     #endregion
@@ -491,12 +453,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
     /// <summary>Active subscriptions to <see cref="OrderEditBarcodeScanned"/>.</summary>
     public int OrderEditBarcodeScannedSubscriptionCount => _barcodeScanned.Count;
 
-    /// <summary>Exceptions thrown by notification handlers (the host swallows them).</summary>
-    public IReadOnlyList<Exception> HandlerErrors
-    {
-        get { lock (_handlerErrors) return _handlerErrors.ToList(); }
-    }
-
     /// <summary>A barcode is scanned on the order screen; true if a handler took it.</summary>
     public bool ScanBarcode(string code, IOrder order)
     {
@@ -515,11 +471,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
 
     private void RaiseOrderChanged(IOrder order) =>
         _orderChanged.Raise(new EntityChangedEventArgs<IOrder>(order));
-
-    private void RecordHandlerError(Exception e)
-    {
-        lock (_handlerErrors) _handlerErrors.Add(e);
-    }
 
     #endregion
 
@@ -557,18 +508,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
         }
 
         return _plugin;
-    }
-
-    /// <summary>Loads the one public <see cref="IFrontPlugin"/> class of the assembly.</summary>
-    public IFrontPlugin LoadPlugin(Assembly assembly)
-    {
-        if (assembly == null) throw new ArgumentNullException(nameof(assembly));
-        var types = assembly.GetExportedTypes()
-            .Where(t => t.IsClass && !t.IsAbstract && typeof(IFrontPlugin).IsAssignableFrom(t))
-            .ToList();
-        if (types.Count != 1)
-            throw new InvalidOperationException($"Expected one plugin class in {assembly.GetName().Name}, found {types.Count}.");
-        return LoadPlugin(types[0]);
     }
 
     /// <summary>Disposes the loaded plugin, if any.</summary>
@@ -621,7 +560,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
 
     private static void CheckEditable(OrderRecord record)
     {
-        if (record.InUse) throw new EntityAlreadyInUseException(record.Id);
         if (record.Status == OrderStatus.Closed)
             throw new InvalidOperationException($"Order {record.Number} is closed.");
     }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the host's API (in-memory host): the notifications' plumbing. Each keeps its
- * subscribers, counts them, and calls them in turn; a subscriber that throws is reported to the
- * host and does not stop the others.
+ * subscribers, counts them, and calls them in turn; a subscriber that throws is swallowed, as the
+ * host does, and does not stop the others.
  */
 using System;
 using System.Collections.Generic;
@@ -16,10 +16,6 @@ internal sealed class HostNotification<T> : IObservable<T>
 {
     private readonly object _lock = new();
     private readonly List<IObserver<T>> _observers = new();
-    private readonly Action<Exception> _onHandlerError;
-
-    public HostNotification(Action<Exception> onHandlerError) => _onHandlerError = onHandlerError;
-
     public int Count
     {
         get { lock (_lock) return _observers.Count; }
@@ -45,9 +41,9 @@ internal sealed class HostNotification<T> : IObservable<T>
             {
                 observer.OnNext(value);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _onHandlerError(e);
+                // The host swallows a handler's exception.
             }
         }
     }
@@ -58,10 +54,6 @@ internal sealed class BarcodeScannedNotification : IBarcodeScannedNotification
 {
     private readonly object _lock = new();
     private readonly List<Func<(string, IOrder, IOperationService, IViewManager), bool>> _handlers = new();
-    private readonly Action<Exception> _onHandlerError;
-
-    public BarcodeScannedNotification(Action<Exception> onHandlerError) => _onHandlerError = onHandlerError;
-
     public int Count
     {
         get { lock (_lock) return _handlers.Count; }
@@ -90,9 +82,9 @@ internal sealed class BarcodeScannedNotification : IBarcodeScannedNotification
             {
                 if (handler(args)) return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _onHandlerError(e);
+                // The host swallows a handler's exception.
             }
         }
 
