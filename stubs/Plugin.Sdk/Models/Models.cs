@@ -11,14 +11,6 @@ namespace Plugin.Sdk.Models
     /// <summary>Identity of the terminal the plugin runs on.</summary>
     public sealed class GeneralTerminalInfo
     {
-        /// <summary>Creates the identity from given values.</summary>
-        public GeneralTerminalInfo(Guid? restaurantDepartmentId, Guid terminalsGroupId, Guid terminalId)
-        {
-            RestaurantDepartmentId = restaurantDepartmentId;
-            TerminalsGroupId = terminalsGroupId;
-            TerminalId = terminalId;
-        }
-
         /// <summary>Reads the identity from the host's restaurant.</summary>
         public GeneralTerminalInfo(IOperationService operationService)
         {

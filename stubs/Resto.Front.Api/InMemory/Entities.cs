@@ -58,52 +58,44 @@ public sealed class ProductScale : IProductScale
     public IReadOnlyList<IProductSize> Sizes { get; }
 }
 
-/// <summary>A product size.</summary>
-public sealed class ProductSize : IProductSize
+/// <summary>An entity known by its id and name.</summary>
+public abstract class NamedEntity
 {
-    internal ProductSize(Guid id, string name)
+    internal NamedEntity(Guid id, string name)
     {
         Id = id;
         Name = name;
     }
 
-    /// <inheritdoc />
+    /// <summary>Id.</summary>
     public Guid Id { get; }
 
-    /// <inheritdoc />
+    /// <summary>Name.</summary>
     public string Name { get; }
+}
+
+/// <summary>A product size.</summary>
+public sealed class ProductSize : NamedEntity, IProductSize
+{
+    internal ProductSize(Guid id, string name) : base(id, name)
+    {
+    }
 }
 
 /// <summary>A guest.</summary>
-public sealed class Guest : IGuest
+public sealed class Guest : NamedEntity, IGuest
 {
-    internal Guest(Guid id, string name)
+    internal Guest(Guid id, string name) : base(id, name)
     {
-        Id = id;
-        Name = name;
     }
-
-    /// <inheritdoc />
-    public Guid Id { get; }
-
-    /// <inheritdoc />
-    public string Name { get; }
 }
 
 /// <summary>A removal type.</summary>
-public sealed class RemovalType : IRemovalType
+public sealed class RemovalType : NamedEntity, IRemovalType
 {
-    internal RemovalType(Guid id, string name)
+    internal RemovalType(Guid id, string name) : base(id, name)
     {
-        Id = id;
-        Name = name;
     }
-
-    /// <inheritdoc />
-    public Guid Id { get; }
-
-    /// <inheritdoc />
-    public string Name { get; }
 }
 
 /// <summary>Credentials of a user set up on the host.</summary>
@@ -144,19 +136,11 @@ public sealed class Restaurant : IRestaurant
 }
 
 /// <summary>The host's point of sale.</summary>
-public sealed class PointOfSale : IPointOfSale
+public sealed class PointOfSale : NamedEntity, IPointOfSale
 {
-    internal PointOfSale(Guid id, string name)
+    internal PointOfSale(Guid id, string name) : base(id, name)
     {
-        Id = id;
-        Name = name;
     }
-
-    /// <inheritdoc />
-    public Guid Id { get; }
-
-    /// <inheritdoc />
-    public string Name { get; }
 }
 
 /// <summary>The host's (headless) view manager, receipt printer and payment context.</summary>
@@ -207,7 +191,6 @@ public abstract class OrderItem : IOrderRootItem
         Amount = record.Amount;
         Status = record.Status;
         Comment = record.Comment;
-        GuestId = record.GuestId;
     }
 
     /// <inheritdoc />
@@ -224,9 +207,6 @@ public abstract class OrderItem : IOrderRootItem
 
     /// <inheritdoc />
     public string Comment { get; }
-
-    /// <summary>Guest the item belongs to, or null.</summary>
-    public Guid? GuestId { get; }
 }
 
 /// <summary>Snapshot of a product item.</summary>
@@ -277,7 +257,6 @@ internal sealed class ItemRecord
     public OrderItemStatus Status;
     public bool Deleted;
     public string Comment;
-    public Guid? GuestId;
 
     public ItemRecord Clone() => (ItemRecord)MemberwiseClone();
 

@@ -74,12 +74,6 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
     /// <summary>Terminal id.</summary>
     public Guid TerminalId => Restaurant.TerminalId;
 
-    /// <summary>Terminal group id.</summary>
-    public Guid TerminalGroupId => Restaurant.TerminalGroupId;
-
-    /// <summary>Restaurant department id, or null.</summary>
-    public Guid? RestaurantDepartmentId => Restaurant.DepartmentId;
-
     /// <summary>The point of sale passed with the payment screen notification.</summary>
     public IPointOfSale PointOfSale { get; }
 
@@ -347,8 +341,7 @@ public sealed class FrontHost : IOperationService, INotificationService, IDispos
             Size = size,
             Compound = compound,
             Amount = amount,
-            Status = OrderItemStatus.Added,
-            GuestId = guest?.Id
+            Status = OrderItemStatus.Added
         });
     }
 
