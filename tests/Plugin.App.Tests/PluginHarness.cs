@@ -174,10 +174,8 @@ public sealed class TestViewService : IViewService
     public int Attentions { get; private set; }
     public int DishWindows { get; private set; }
     public IReadOnlyList<CouponDetail> ShownDetails { get; private set; }
-    public Func<IReadOnlyList<CouponDetail>, AddPositionResult> Pick { get; set; } =
-        _ => throw new CancelOperationException();
 
-    /// <summary>When set, the add-dishes window's view model picks these counts by sku and applies them.</summary>
+    /// <summary>The counts by sku the add-dishes window's view model picks and applies; null cancels the window.</summary>
     public IReadOnlyDictionary<string, int> Counts { get; set; }
 
     public string ShowScanWindow()
@@ -191,12 +189,9 @@ public sealed class TestViewService : IViewService
     {
         DishWindows++;
         ShownDetails = couponDetails;
-        return Counts == null ? Pick(couponDetails) : Apply(operationService, order, credentials, couponDetails);
-    }
+        if (Counts == null)
+            throw new CancelOperationException();
 
-    private AddPositionResult Apply(IOperationService operationService, IOrder order, ICredentials credentials,
-        IReadOnlyList<CouponDetail> couponDetails)
-    {
         AddPositionResult result = null;
         using var reported = new ManualResetEventSlim();
         var viewModel = new AddedProductToOrderViewModel(null, Serilog.Core.Logger.None, operationService,

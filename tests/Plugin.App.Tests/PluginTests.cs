@@ -5,9 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Plugin.App.Enums;
 using Plugin.App.Helpers;
-using Plugin.App.Models;
 using Plugin.App.Models.Client;
-using Plugin.App.Models.Sync;
 using Xunit;
 
 namespace Plugin.App.Tests;
@@ -107,7 +105,7 @@ public class PluginTests : IDisposable
 
         _harness.Host.PressOrderEditButton("[Refill] Change items", order);
         Assert.Equal((1, 0), (_harness.View.ScanWindows, _harness.View.DishWindows));
-        _harness.View.Pick = _ => PickRefillCoffee(1);
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 1 };
         Assert.True(_harness.Host.ScanBarcode("cpn::" + number, order));
         _harness.Host.PressOrderEditButton("[Refill] Change items", order);
 
@@ -154,7 +152,7 @@ public class PluginTests : IDisposable
         var plugin = _harness.Start();
         var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 2);
         var order = _harness.Order((_harness.RefillCoffee, 1));
-        _harness.View.Pick = _ => PickRefillCoffee(1);
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 1 };
         Assert.True(plugin.MarketingService.ProcessScannerResult("cpn::" + number, order));
 
         Assert.True(plugin.MarketingService.UsageCoupon(order));
@@ -184,12 +182,4 @@ public class PluginTests : IDisposable
         Assert.Empty(_harness.View.Errors);
         Assert.Equal(0, _harness.View.DishWindows);
     }
-
-    internal static AddPositionResult PickRefillCoffee(int count) => new()
-    {
-        ProductName = new List<string> { "Refill coffee" },
-        Entities = new List<Position>
-            { new() { MarketingCampaignId = PluginHarness.CoffeeRefill, SelectedCount = count, Sku = "200", Name = "Refill coffee" } },
-        UsageAmount = count,
-    };
 }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Plugin.App.Exceptions;
 using Plugin.App.Helpers;
+using Plugin.App.Models.Sync;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
 
@@ -26,7 +26,7 @@ public class ScannerAndNormalizeTests : IDisposable
         var order = _harness.Order((_harness.RefillCoffee, 1));
         var expired = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1, DateTime.Now.AddDays(-2));
         var redeemed = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
-        _harness.View.Pick = _ => PluginTests.PickRefillCoffee(1);
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 1 };
         Assert.True(plugin.MarketingService.ProcessScannerResult("cpn::" + redeemed, order));
         plugin.MarketingService.UsageCoupon(_harness.Host.TryGetOrderById(order.Id));
         var held = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
@@ -90,7 +90,13 @@ public class ScannerAndNormalizeTests : IDisposable
             host.PrintItems(order);
         var session = host.CreateEditSession();
         session.AddOrderExternalData(CouponHelper.CouponExtDataKey,
-            JsonConvert.SerializeObject(PluginTests.PickRefillCoffee(1)), false, order);
+            JsonConvert.SerializeObject(new AddPositionResult
+            {
+                ProductName = new List<string> { "Refill coffee" },
+                Entities = new List<Position>
+                    { new() { MarketingCampaignId = PluginHarness.CoffeeRefill, SelectedCount = 1, Sku = "200", Name = "Refill coffee" } },
+                UsageAmount = 1,
+            }), false, order);
         host.SubmitChanges(session, _harness.Cashier);
 
         host.NavigateToPayment(order);
