@@ -102,7 +102,7 @@ namespace Plugin.App.Helpers
 
         /// <summary>
         /// Levels below Error skip Sentry. Error goes to Sentry. Fatal falls into default and is
-        /// written at Information level, through Sentry.
+        /// written at its own level, through Sentry.
         /// </summary>
         private static void WriteLogger(this ILogger logger, LogEventLevel level, string messageTemplate,
             params object[] args)
@@ -125,14 +125,14 @@ namespace Plugin.App.Helpers
                     logger.Error(messageTemplate, args);
                     break;
                 default:
-                    logger.Information(messageTemplate, args);
+                    logger.Write(level, messageTemplate, args);
                     break;
             }
         }
 
         /// <summary>
-        /// Same routing as the overload without an exception: Fatal ends up logged at Information
-        /// level, and only Error and default reach Sentry.
+        /// Same routing as the overload without an exception: Fatal is logged at its own level, and
+        /// only Error and default reach Sentry.
         /// </summary>
         private static void WriteLogger(this ILogger logger, LogEventLevel level, Exception exception,
             string? messageTemplate, params object[]? args)
@@ -155,7 +155,7 @@ namespace Plugin.App.Helpers
                     logger.Error(exception, messageTemplate, args);
                     break;
                 default:
-                    logger.Information(exception, messageTemplate, args);
+                    logger.Write(level, exception, messageTemplate, args);
                     break;
             }
         }

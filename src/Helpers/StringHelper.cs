@@ -34,8 +34,9 @@ namespace Plugin.App.Helpers
 
             input = input.Trim();
 
-            // Если введено просто api.test (без схемы)
-            if (!Uri.TryCreate(input, UriKind.Absolute, out uri))
+            // Если введено просто api.test (без схемы). With a port and no scheme, api.test:8080
+            // parses as a scheme with no host, so it takes the same way.
+            if (!Uri.TryCreate(input, UriKind.Absolute, out uri) || (string.IsNullOrEmpty(uri.Host) && !input.Contains("://")))
             {
                 // Пробуем добавить https://
                 if (!input.Contains("://"))

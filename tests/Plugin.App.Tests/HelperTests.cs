@@ -8,12 +8,15 @@ using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using ReactiveUI;
 using Resto.Front.Api.InMemory;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using Xunit;
 
 namespace Plugin.App.Tests;
 
 /// <summary>
-/// Rules that need no service: coupon building and its cheque block, order positions, URLs.
+/// Rules that need no service: coupon building and its cheque block, order positions, URLs, log levels.
 /// </summary>
 public class HelperTests : IDisposable
 {
@@ -152,11 +155,30 @@ public class HelperTests : IDisposable
     [Theory]
     [InlineData(" api.test ", true, "api.test")]
     [InlineData("http://localhost:5080/x", true, "localhost")]
+    [InlineData("localhost:5080", true, "localhost")]
     [InlineData("", false, null)]
     [InlineData("http://", false, null)]
     public void TryNormalize_AcceptsHostsWithOrWithoutScheme(string input, bool ok, string host)
     {
         Assert.Equal(ok, StringHelper.TryNormalize(input, out _, out var normalized));
         Assert.Equal(host, normalized);
+    }
+
+    [Fact]
+    public void LoggerWrite_KeepsTheFatalLevelWithAndWithoutException()
+    {
+        var events = new Events();
+        ILogger logger = new LoggerConfiguration().WriteTo.Sink(events).CreateLogger();
+
+        logger.Write(LogEventLevel.Fatal, false, "plain {n}", 1);
+        logger.Write(LogEventLevel.Fatal, false, new Exception("failed"), "with exception {n}", 2);
+
+        Assert.Equal(2, events.Count);
+        Assert.All(events, x => Assert.Equal(LogEventLevel.Fatal, x.Level));
+    }
+
+    private sealed class Events : List<LogEvent>, ILogEventSink
+    {
+        public void Emit(LogEvent logEvent) => Add(logEvent);
     }
 }
