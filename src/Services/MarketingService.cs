@@ -284,8 +284,10 @@ namespace Plugin.App.Services
                     nameof(ProcessScannerResult), order.Number, order.Id, coupon);
 
                 //берем все кампании, привязанные к купону - и маркетинги в них
+                // A campaign that is inactive or not synced yet gives null and is left out.
                 var redeemList = coupon.Campaigns
                     .Select(GetPositionList)
+                    .Where(x => x != null)
                     .ToList();
 
                 // The window is only useful if at least one redeem dish exists in this outlet.
@@ -432,10 +434,10 @@ namespace Plugin.App.Services
                     {
                         try
                         {
-                            // With several lines for one sku, unprinted lines are deleted
-                            // directly. Printed lines need a removal type and write-off, so they
-                            // are deleted together afterwards.
-                            if (positions.Count > 1)
+                            // With several lines for one sku, or a printed one, unprinted lines
+                            // are deleted directly. Printed lines need a removal type and
+                            // write-off, so they are deleted together afterwards.
+                            if (positions.Count > 1 || positions[0].Status != OrderItemStatus.Added)
                             {
                                 //удаляем непечатные
                                 foreach (IOrderProductItem orderProductItem in positions.Where(x =>

@@ -5,6 +5,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
@@ -12,6 +13,7 @@ using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Services;
+using Polly;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using Serilog;
@@ -26,6 +28,10 @@ namespace Plugin.App.Services
     public class MessageBusHandler : IMessageBusHandler, IDisposable
     {
         private readonly CompositeDisposable _disposable = new CompositeDisposable();
+        /// <summary>
+        /// The connect attempts of the latest Start; a new Start or Dispose ends them.
+        /// </summary>
+        private readonly SerialDisposable _connecting = new SerialDisposable();
 
         private readonly string _exchangeName = "marketing.events";
         private readonly string _exchangeType = "topic";
@@ -61,15 +67,28 @@ namespace Plugin.App.Services
             // Each configuration change tears down the current channel and reconnects with the new
             // settings. The subscription is released in Dispose.
             pluginConfiguration.Changed.Subscribe(ChangeConfigurationPlugin).DisposeWith(_disposable);
+            _connecting.DisposeWith(_disposable);
         }
 
         public void Start()
         {
             // Runs the connection on the task pool so Start returns before the broker is reached.
-            // An exception from ConnectToMq is not observed here.
+            // A failed connect is logged and tried again every 10 seconds until it succeeds.
+            var cancellation = new CancellationDisposable();
+            _connecting.Disposable = cancellation;
             Observable.StartAsync(async () =>
             {
-                ConnectToMq();
+                await Policy
+                    .Handle<Exception>()
+                    .WaitAndRetryForeverAsync(_ => 10.Seconds(),
+                        (ex, count, t) => _logger.Write(LogEventLevel.Error, _pluginConfiguration.IsDebug, ex,
+                            "[{r}][{service}.{method}] connect failed: {message}", count, nameof(MessageBusHandler),
+                            nameof(ConnectToMq), ex.Message))
+                    .ExecuteAsync(_ =>
+                    {
+                        ConnectToMq();
+                        return Task.CompletedTask;
+                    }, cancellation.Token);
                 return;
             }, ReactiveUI.RxApp.TaskpoolScheduler);
         }
@@ -94,14 +113,14 @@ namespace Plugin.App.Services
 
                 if (_rabbitMqConnection != null) _rabbitMqConnection.CallbackException -= CallbackException;
 
-                _channel?.Close();
+                // Dispose closes what is open and, unlike Close, does not throw on what is closed
+                // already; it also ends the recovery of a connection that lost the broker.
+                _channel?.Dispose();
+                _rabbitMqConnection?.Dispose();
 
-                // The connection is closed only while it is open, because Close on an already
-                // closed connection throws.
-                if (_rabbitMqConnection?.IsOpen ?? false) _rabbitMqConnection?.Close();
 
-
-                ConnectToMq();
+                // Connects with the new settings, trying again until the broker answers.
+                Start();
             }
             catch (Exception e)
             {
@@ -195,14 +214,15 @@ namespace Plugin.App.Services
 
                 _logger.Write(LogEventLevel.Verbose, _pluginConfiguration.IsDebug, "[{class}.{method}] {msg}", nameof(MessageBusHandler), nameof(ConsumerOnReceived), msg);
 
-                _channel.BasicAck(@event.DeliveryTag, false);
+                // The delivery tag belongs to the channel of the consumer that got the message.
+                ((IBasicConsumer)sender).Model.BasicAck(@event.DeliveryTag, false);
             }
             catch (Exception ex)
             {
                 _logger.Write(LogEventLevel.Error, _pluginConfiguration.IsDebug, ex, "[{class}.{method}] {@ex}", nameof(MessageBusHandler), nameof(ConsumerOnReceived), ex);
                 // requeue is false, so a message that fails to parse or to process is dropped
                 // instead of being redelivered.
-                _channel.BasicNack(@event.DeliveryTag, false, false);
+                ((IBasicConsumer)sender).Model.BasicNack(@event.DeliveryTag, false, false);
             }
         }
 
@@ -214,9 +234,9 @@ namespace Plugin.App.Services
                 _consumer.Received -= ConsumerOnReceived;
             }
 
-            _channel?.Close();
-            // Close runs without an IsOpen check, unlike ChangeConfigurationPlugin.
-            _rabbitMqConnection?.Close();
+            // Dispose does not throw when the broker closed the channel or connection already.
+            _channel?.Dispose();
+            _rabbitMqConnection?.Dispose();
 
             _disposable?.Dispose();
         }

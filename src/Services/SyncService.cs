@@ -486,9 +486,8 @@ namespace Plugin.App.Services
                     nameof(CreateCoupon), requests);
 
                 var coupon = _couponService.UseCoupon(couponId, requests).GetAwaiter().GetResult();
-                // The order data is written only after the service accepts the usage. If the call
-                // fails, nothing is saved here, so a later refund of this order finds no usage to
-                // reverse.
+                // The order data is written once the service accepts the usage, or below when the
+                // usage is queued, so a later refund of this order finds the usage to reverse.
                 _externalDataService.SetOrderExternalData("UpdateCouponExtData", requests.ToJson(), order);
                 _couponsSourceCache.AddOrUpdate(coupon);
             }
@@ -526,6 +525,7 @@ namespace Plugin.App.Services
                 }
 
                 _errorQueue.Enqueue(_db.Enqueue(requests, couponId, QueueType.Update));
+                _externalDataService.SetOrderExternalData("UpdateCouponExtData", requests.ToJson(), order);
             }
         }
 

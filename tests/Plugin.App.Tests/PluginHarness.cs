@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Plugin.App.Enums;
@@ -82,13 +83,33 @@ public sealed class PluginHarness : IDisposable
     }
 
     /// <summary>An address on a free local port for a coupon service.</summary>
-    public static string FreePrefix()
+    public static string FreePrefix() => $"http://localhost:{FreePort()}/";
+
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return $"http://localhost:{port}/";
+        return port;
+    }
+
+    /// <summary>The broker, reachable from now on at <paramref name="port"/> too (until disposed).</summary>
+    public static IDisposable BrokerAt(int port)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                var broker = new TcpClient("localhost", 5672);
+                _ = client.GetStream().CopyToAsync(broker.GetStream());
+                _ = broker.GetStream().CopyToAsync(client.GetStream());
+            }
+        });
+        return System.Reactive.Disposables.Disposable.Create(listener.Stop);
     }
 
     /// <summary>Starts the plugin as the host does, with this harness's view service.</summary>
@@ -118,7 +139,7 @@ public sealed class PluginHarness : IDisposable
     }
 
     /// <summary>Publishes a coupon event for this sale point until <paramref name="arrived"/> holds.</summary>
-    public static void PublishUntil(Guid salePointId, Coupon coupon, Func<bool> arrived)
+    public static void PublishUntil(Guid salePointId, Coupon coupon, Func<bool> arrived, int seconds = 10)
     {
         var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new MessageEvent<Coupon> { Event = SyncEvent.Create, Data = coupon }));
         using var connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
@@ -132,7 +153,7 @@ public sealed class PluginHarness : IDisposable
             channel.BasicPublish("marketing.events", $"route.id.{salePointId}", properties, body);
             Thread.Sleep(200);
             return arrived();
-        });
+        }, seconds);
     }
 
     public IOrder Order(params (IProduct product, decimal amount)[] items)
@@ -163,7 +184,8 @@ public sealed class PluginHarness : IDisposable
 }
 
 /// <summary>
-/// The tests' own windows: records what was shown, answers the dish window as told.
+/// The tests' own windows: records what was shown, answers the dish window as told and, as the
+/// plugin's own view service does, throws the error the window reports.
 /// </summary>
 public sealed class TestViewService : IViewService
 {
@@ -193,12 +215,13 @@ public sealed class TestViewService : IViewService
             throw new CancelOperationException();
 
         AddPositionResult result = null;
+        Exception error = null;
         using var reported = new ManualResetEventSlim();
         var viewModel = new AddedProductToOrderViewModel(null, Serilog.Core.Logger.None, operationService,
             credentials, new AddedProductAggregate
             {
                 Order = order, CouponDetailList = couponDetails,
-                Result = r => { result = r; reported.Set(); }, OnError = _ => reported.Set(),
+                Result = r => { result = r; reported.Set(); }, OnError = e => { error = e; reported.Set(); },
             });
         foreach (var position in viewModel.CouponDetails.SelectMany(x => x.PositionList))
             position.SelectedCount = Counts.TryGetValue(position.Sku, out var count) ? count : 0;
@@ -207,7 +230,7 @@ public sealed class TestViewService : IViewService
         // expected, and the view model is not disposed.
         viewModel.ApplyCommand.Execute().Subscribe(_ => { }, _ => { });
         Assert.True(reported.Wait(TimeSpan.FromSeconds(10)));
-        return result;
+        return result ?? throw error;
     }
 
     public void ShowErrorWindow(string message) => Errors.Add(message);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -85,6 +86,29 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
+    public void BusUnreachableAtStartOrAfterConfigurationChange_IsConnectedOnceItAnswers()
+    {
+        var path = Path.Combine(_harness.Host.ConfigurationFolder, "coupon_service_conf.json");
+        var configuration = JObject.Parse(File.ReadAllText(path));
+        configuration["MessageBusPort"] = PluginHarness.FreePort();
+        File.WriteAllText(path, configuration.ToString());
+        var plugin = _harness.Start();
+        Coupon Coupon() => new() { Id = Guid.NewGuid(), Number = "CPN-LATE", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now };
+
+        var first = Coupon();
+        using (PluginHarness.BrokerAt((int)configuration["MessageBusPort"]))
+            PluginHarness.PublishUntil(_harness.SalePointId, first, () => plugin.StorageService.Coupons.FindById(first.Id) != null, 30);
+
+        var changed = JsonConvert.DeserializeObject<PluginConfiguration>(JsonConvert.SerializeObject(plugin.ConfigurationService.Get()));
+        changed.MessageBusPort = PluginHarness.FreePort();
+        changed.SalePointId = Guid.NewGuid();
+        plugin.ConfigurationService.Save(changed);
+        var second = Coupon();
+        using (PluginHarness.BrokerAt(changed.MessageBusPort))
+            PluginHarness.PublishUntil(changed.SalePointId, second, () => plugin.StorageService.Coupons.FindById(second.Id) != null, 30);
+    }
+
+    [Fact]
     public void ScanCouponButton_TakesTheScannedCodeDownTheScanPath()
     {
         _harness.Start();
@@ -161,6 +185,26 @@ public class PluginTests : IDisposable
 
         plugin.MarketingService.RefundCoupon(number, order);
         Assert.Equal(0, _harness.Service.Coupons.Single(x => x.Number == number).Campaigns.Single().UsageCount);
+    }
+
+    [Fact]
+    public void UsageCoupon_QueuedWhileServiceIsDown_IsRefundedOnceItWent()
+    {
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 2);
+        var plugin = _harness.Start();
+        PluginHarness.WaitFor(() => plugin.SyncService.Coupons.Any(x => x.Number == number));
+        var order = _harness.Order((_harness.RefillCoffee, 1));
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 1 };
+        Assert.True(plugin.MarketingService.ProcessScannerResult("cpn::" + number, order));
+        _harness.Service.Stop();
+
+        Assert.True(plugin.MarketingService.UsageCoupon(order));
+        _harness.Service.Start();
+        int Used() => _harness.Service.Coupons.Single(x => x.Number == number).Campaigns.Single().UsageCount;
+        PluginHarness.WaitFor(() => Used() == 1, 30);
+
+        plugin.MarketingService.RefundCoupon(number, order);
+        Assert.Equal(0, Used());
     }
 
     [Fact]

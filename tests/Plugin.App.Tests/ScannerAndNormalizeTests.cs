@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Plugin.App.Enums;
 using Plugin.App.Helpers;
+using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
@@ -73,9 +75,45 @@ public class ScannerAndNormalizeTests : IDisposable
         Assert.Empty(_harness.View.Errors);
     }
 
+    [Fact]
+    public void Scan_OrderChangeThatFailsShowsItsErrorAndStoresNothing()
+    {
+        _harness.Start();
+        var number = _harness.IssueCoupon(PluginHarness.CoffeeRefill, 1);
+        var order = _harness.Order((_harness.RefillCoffee, 1));
+        _harness.Host.PrintItems(order);
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 1 };
+
+        Assert.False(_harness.Host.ScanBarcode("cpn::" + number, order));
+
+        Assert.Single(_harness.View.Errors);
+        Assert.Null(_harness.Host.TryGetOrderExternalData(order, CouponHelper.CouponExtDataKey));
+    }
+
+    [Fact]
+    public void Scan_LeavesOutACampaignThatIsNotSynced()
+    {
+        var plugin = _harness.Start();
+        var coupon = new Coupon
+        {
+            Id = Guid.NewGuid(), Number = "CPN-PART", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now,
+            Campaigns = new List<CouponCampaign>
+            {
+                new() { MarketingCampaignId = Guid.NewGuid(), AvailableUsages = 1 },
+                new() { MarketingCampaignId = PluginHarness.CoffeeRefill, AvailableUsages = 1 },
+            },
+        };
+        PluginHarness.PublishUntil(_harness.SalePointId, coupon, () => plugin.SyncService.Coupons.Any(x => x.Id == coupon.Id));
+        _harness.View.Counts = new Dictionary<string, int> { ["200"] = 1 };
+
+        Assert.True(_harness.Host.ScanBarcode("cpn::CPN-PART", _harness.Order()));
+        Assert.Equal(PluginHarness.CoffeeRefill, Assert.Single(_harness.View.ShownDetails).MarketingCampaignId);
+    }
+
     [Theory]
     [InlineData(0, 0, false, 0)]
     [InlineData(1, 3, false, 0)]
+    [InlineData(1, 3, true, 0)]
     [InlineData(2, 1, true, 0)]
     [InlineData(3, 1, false, 1)]
     public void PaymentScreen_BringsCouponDishesBackToThePickedCount(int lines, int amount, bool printed, int deleted)

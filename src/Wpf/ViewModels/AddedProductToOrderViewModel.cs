@@ -194,9 +194,8 @@ namespace Plugin.App.Wpf.ViewModels
                         });
                     }
 
-                    // UsageAmount sums every selected count, including any whose product was
-                    // skipped above.
-                    result.UsageAmount = positions.Sum(x => x.SelectedCount);
+                    // UsageAmount sums the selected counts of the products added above.
+                    result.UsageAmount = result.Entities.Sum(x => x.SelectedCount);
 
                     // If nothing was deleted or added, no submit call is made.
                     if (editSession.HasChanges)
@@ -231,10 +230,12 @@ namespace Plugin.App.Wpf.ViewModels
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "[{view}] failed add positions to order {num}",nameof(Apply), _order.Number);
+                    // A failure is reported through the error callback, not as a result.
+                    _onError.Invoke(ex);
+                    Close();
+                    return;
                 }
 
-                // The result callback runs even when adding positions failed; in that case it
-                // carries only what was collected before the exception.
                 _result.Invoke(result);
                 Close();
             }
