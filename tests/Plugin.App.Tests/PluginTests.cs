@@ -93,19 +93,20 @@ public class PluginTests : IDisposable
         configuration["MessageBusPort"] = PluginHarness.FreePort();
         File.WriteAllText(path, configuration.ToString());
         var plugin = _harness.Start();
-        Coupon Coupon() => new() { Id = Guid.NewGuid(), Number = "CPN-LATE", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now };
+        void ArrivesOnceTheBrokerIsAt(int port, Guid salePointId)
+        {
+            var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-LATE", Status = CouponStatus.Issued, CreateAt = DateTimeOffset.Now };
+            using (PluginHarness.BrokerAt(port))
+                PluginHarness.PublishUntil(salePointId, coupon, () => plugin.StorageService.Coupons.FindById(coupon.Id) != null, 30);
+        }
 
-        var first = Coupon();
-        using (PluginHarness.BrokerAt((int)configuration["MessageBusPort"]))
-            PluginHarness.PublishUntil(_harness.SalePointId, first, () => plugin.StorageService.Coupons.FindById(first.Id) != null, 30);
+        ArrivesOnceTheBrokerIsAt((int)configuration["MessageBusPort"], _harness.SalePointId);
 
         var changed = JsonConvert.DeserializeObject<PluginConfiguration>(JsonConvert.SerializeObject(plugin.ConfigurationService.Get()));
         changed.MessageBusPort = PluginHarness.FreePort();
         changed.SalePointId = Guid.NewGuid();
         plugin.ConfigurationService.Save(changed);
-        var second = Coupon();
-        using (PluginHarness.BrokerAt(changed.MessageBusPort))
-            PluginHarness.PublishUntil(changed.SalePointId, second, () => plugin.StorageService.Coupons.FindById(second.Id) != null, 30);
+        ArrivesOnceTheBrokerIsAt(changed.MessageBusPort, changed.SalePointId);
     }
 
     [Fact]
