@@ -26,7 +26,7 @@ namespace Plugin.App.Helpers
 
         public static string Generate(string prefix = DefaultPrefix)
         {
-            return $"{prefix}-{ToBase32(NextRandomId())}";
+            return $"{prefix}-{ToBase36(NextRandomId())}";
         }
 
         private static long NextRandomId()
@@ -37,16 +37,16 @@ namespace Plugin.App.Helpers
                 _rng.GetBytes(bytes);
             }
 
-            // Clearing the sign bit keeps the id non-negative, so ToBase32 never throws here; zero
+            // Clearing the sign bit keeps the id non-negative, so ToBase36 never throws here; zero
             // is still possible and encodes as "0".
             return BitConverter.ToInt64(bytes, 0) & long.MaxValue;
         }
 
         /// <summary>
-        /// Despite the name this encodes in base 36 using BaseAlphabet. 13 digits are enough for
-        /// long.MaxValue, since 36^12 &lt; 2^63 &lt; 36^13.
+        /// Encodes in base 36 using BaseAlphabet. 13 digits are enough for long.MaxValue, since
+        /// 36^12 &lt; 2^63 &lt; 36^13.
         /// </summary>
-        private static string ToBase32(long value)
+        private static string ToBase36(long value)
         {
             if (value == 0)
             {
@@ -136,13 +136,13 @@ namespace Plugin.App.Helpers
 
             // Expiry printed on the cheque is one day after the coupon was created, or one day
             // from now when no date is given.
-            var currentData = (CouponCreateDate != null
+            var expiresAt = (CouponCreateDate != null
                 ? CouponCreateDate.Value.AddDays(1)
                 : DateTime.Now.AddDays(1));
 
             foreach (var campaign in marketingCampaigns)
             {
-                var block = ConvertMarketingData(campaign, currentData);
+                var block = ConvertMarketingData(campaign, expiresAt);
                 // Campaigns with no description are skipped, so only they lose their separator
                 // line; the QR code is printed regardless.
                 if (block == null) continue;

@@ -17,19 +17,19 @@ namespace Plugin.App.Helpers
             IReadOnlyDictionary<string, int> referenceList)
         {
             var result = new List<SkuDelta>();
-            foreach (var items in referenceList)
+            foreach (var item in referenceList)
             {
                 // A missing key leaves currentValue at 0, so the whole reference quantity counts
                 // as added. Example: reference 3 against missing gives Add with Delta 3.
-                current.TryGetValue(items.Key, out int currentValue);
-                var changed = items.Value - currentValue;
+                current.TryGetValue(item.Key, out int currentValue);
+                var changed = item.Value - currentValue;
                 if (changed == 0)
                     continue;
 
                 var value = new SkuDelta()
                 {
-                    Sku = items.Key,
-                    Amount = items.Value
+                    Sku = item.Key,
+                    Amount = item.Value
                 };
 
                 if (changed > 0)

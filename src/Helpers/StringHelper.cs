@@ -17,8 +17,8 @@ namespace Plugin.App.Helpers
             // A trailing slash makes the base URI a directory, so path is appended to it instead
             // of replacing its last segment; a path starting with "/" still replaces the whole
             // base path.
-            var bad = new Uri(host.EndsWith("/") ? host : host + "/");
-            return new Uri(bad, path ?? string.Empty).ToString();
+            var baseUri = new Uri(host.EndsWith("/") ? host : host + "/");
+            return new Uri(baseUri, path ?? string.Empty).ToString();
         }
         
         /// <summary>

@@ -607,10 +607,10 @@ namespace Plugin.App.Services
                 }
 
                 // whether the left order bag is sufficient to satisfy the campaign triggers
-                var someLeft = triggers.All(trigger =>
+                var enoughLeft = triggers.All(trigger =>
                     remainingPositions.TryGetValue(trigger.Key, out var leftAmount)
                     && leftAmount >= trigger.Value);
-                if (!someLeft) continue;
+                if (!enoughLeft) continue;
 
                 _logger.Write(Serilog.Events.LogEventLevel.Information, _configuration.IsDebug, "[{class}.{method}] Order {@orderInfo}\r\nMarketing campaign access: {@c}",
                     nameof(MarketingService), nameof(GetMarketingCampaign), orderInfo, campaign);

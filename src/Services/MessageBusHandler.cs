@@ -45,7 +45,7 @@ namespace Plugin.App.Services
         /// Subscribers run synchronously inside ConsumerOnReceived, so a subscriber that throws
         /// makes the delivery get nacked.
         /// </summary>
-        private readonly ISubject<MessageEvent<Coupon>> _сouponSubject = new Subject<MessageEvent<Coupon>>();
+        private readonly ISubject<MessageEvent<Coupon>> _couponSubject = new Subject<MessageEvent<Coupon>>();
         private readonly ISubject<MessageEvent<MarketingCampaign>> _marketingCampaignSubject = new Subject<MessageEvent<MarketingCampaign>>();
 
         private PluginConfiguration _pluginConfiguration;
@@ -56,7 +56,7 @@ namespace Plugin.App.Services
         private IConnectionFactory _connectionFactory;
         private EventingBasicConsumer _consumer;
 
-        public IObservable<MessageEvent<Coupon>> CouponHandle => _сouponSubject.AsObservable();
+        public IObservable<MessageEvent<Coupon>> CouponHandle => _couponSubject.AsObservable();
         public IObservable<MessageEvent<MarketingCampaign>> MarketingCampaignHandle => _marketingCampaignSubject.AsObservable();
 
         public MessageBusHandler(ILogger logger, RemoteConfigurationService<PluginConfiguration> pluginConfiguration)
@@ -208,7 +208,7 @@ namespace Plugin.App.Services
                         break;
 
                     case "SyncExternalCommandCouponV2":
-                        _сouponSubject.OnNext(MessageEvent<Coupon>.Create(msg));
+                        _couponSubject.OnNext(MessageEvent<Coupon>.Create(msg));
                         break;
                 }
 

@@ -150,12 +150,12 @@ namespace Plugin.App.Wpf.ViewModels
                 var dateTime = DateTime.Now;
                 // Pricing time is moved to 23:59:30 of the current local day, so the order is
                 // priced as at the end of today.
-                DateTime convertToTime = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 30);
+                DateTime pricingTime = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 30);
 
                 // All deletions and additions go into one edit session and are only written when
                 // SubmitChanges runs.
                 var editSession = _operationService.CreateEditSession();
-                editSession.ChangeOrderPricingTime(convertToTime, _order);
+                editSession.ChangeOrderPricingTime(pricingTime, _order);
                 
                 try
                 {
