@@ -65,8 +65,8 @@ namespace Plugin.App.Helpers
             {
                 // Digits are filled from the end of the buffer, so the most significant digit
                 // comes first. Example: 71 gives "1Z" (71 = 1*36 + 35).
-                buffer[--sp] = BaseAlphabet[(int) (value % 36)];
-                value /= 36;
+                buffer[--sp] = BaseAlphabet[(int) (value % BaseAlphabet.Length)];
+                value /= BaseAlphabet.Length;
             }
 
             return new string(buffer, sp, buffer.Length - sp);

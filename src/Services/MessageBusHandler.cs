@@ -89,7 +89,6 @@ namespace Plugin.App.Services
                         ConnectToMq();
                         return Task.CompletedTask;
                     }, cancellation.Token);
-                return;
             }, ReactiveUI.RxApp.TaskpoolScheduler);
         }
 

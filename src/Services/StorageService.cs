@@ -36,8 +36,6 @@ namespace Plugin.App.Services
         /// </summary>
         public QueueItem Enqueue<T>(T request, Guid couponId, QueueType type)
         {
-            var collection = Queue;
-
             var item = new QueueItem()
             {
                 Id = Guid.NewGuid(),
@@ -48,7 +46,7 @@ namespace Plugin.App.Services
             };
 
             // Inserted right away, so the item exists in storage before it is returned.
-            collection.Insert(item);
+            Queue.Insert(item);
 
             return item;
         }

@@ -614,13 +614,11 @@ namespace Plugin.App.Services
 
         private async Task UpdateCouponsFromService(CancellationToken cancellationToken = default)
         {
-            var ts = 30.Seconds();
-
             // Retries every 30 seconds with no limit until both lists load or the token is
             // cancelled. A failure on campaigns repeats the coupon load too.
             await Policy
                 .Handle<Exception>()
-                .WaitAndRetryForeverAsync(_ => ts,
+                .WaitAndRetryForeverAsync(_ => 30.Seconds(),
                     (ex, count, t) => _logger.Write(LogLevel.Warning, _pluginConfiguration.IsDebug, ex,
                         "[{r}][{method}] start plugin failed - {ex}", count, nameof(Start), ex.Message))
                 .ExecuteAsync(async () =>

@@ -20,7 +20,6 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Extensions;
 using Serilog;
 using Plugin.Sdk.Wpf.ViewModels;
@@ -159,7 +158,6 @@ namespace Plugin.App.Wpf.ViewModels
                 
                 try
                 {
-                    var list = new List<INewOrderProductItemStub>();
                     // Every product listed under any coupon is removed from the order first,
                     // whether or not it is selected now. This keeps the added quantities from
                     // stacking on top of items that are already there.
@@ -180,9 +178,8 @@ namespace Plugin.App.Wpf.ViewModels
                             continue;
                         // New items go to the first guest, or to null if the order has no guests,
                         // and use the product's default scale size when one exists.
-                        var itemStub = editSession.AddOrderProductItem(item.SelectedCount, product, _order,
+                        editSession.AddOrderProductItem(item.SelectedCount, product, _order,
                             _order.Guests?.FirstOrDefault(), product?.Scale?.DefaultSize);
-                        list.Add(itemStub);
 
                         result.ProductName.Add(product.Name);
                         result.Entities.Add(new Position()
