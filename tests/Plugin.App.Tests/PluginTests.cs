@@ -12,7 +12,7 @@ using Xunit;
 namespace Plugin.App.Tests;
 
 /// <summary>
-/// One test a job, through the plugin as the host starts it.
+/// Tests of the plugin as a whole, started as the host starts it.
 /// </summary>
 public class PluginTests : IDisposable
 {
